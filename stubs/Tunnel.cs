@@ -14,7 +14,8 @@ using System.Threading;
 
 static class Tunnel
 {
-    static readonly byte[] Reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nContent-Length: 13\r\nConnection: close\r\n\r\ntunnel ready\n");
+    const string Body = "tunnel ready\n";
+    static readonly byte[] Reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nContent-Length: " + Body.Length + "\r\nConnection: close\r\n\r\n" + Body);
 
     static void Main(string[] args)
     {

@@ -28,8 +28,9 @@ yes "ZensaRia demo data $version" | head -c 20971520 > "$game/data/world.pak" ||
 "$root/stubs/publish.sh" "$game" "$version" "$launcher" "$run/www"
 
 if [ "${OFFLINE:-}" != 1 ]; then
-    nginx -p "$run/" -c "$root/stubs/nginx.conf" -e "$run/nginx-error.log"
-    trap 'nginx -p "$run/" -c "$root/stubs/nginx.conf" -e "$run/nginx-error.log" -s stop' EXIT
+    nginx=(nginx -p "$run/" -c "$root/stubs/nginx.conf" -e "$run/nginx-error.log")
+    "${nginx[@]}"
+    trap '"${nginx[@]}" -s stop' EXIT
 fi
 
 export ZENSARIA_HOME=${ZENSARIA_HOME:-$(mktemp -d /tmp/zensaria-home.XXXXXX)}
