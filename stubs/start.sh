@@ -44,7 +44,10 @@ echo "home: $ZENSARIA_HOME"
 echo "running: mono $program $*"
 set +e
 wait_all=(python3 "$root/stubs/wait-all.py" mono "$program" "$@")
-if [ -n "${DISPLAY:-}" ]; then "${wait_all[@]}"; else xvfb-run -a "${wait_all[@]}"; fi
+# -noreset: Xvfb would reset when the installer or a self-update exits, and the launcher it
+# restarted could then find no display.
+if [ -n "${DISPLAY:-}" ]; then "${wait_all[@]}"
+else xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" "${wait_all[@]}"; fi
 code=$?
 echo "launcher exit code: $code"
 exit $code
