@@ -54,8 +54,10 @@ internal static class Paths
 
     public static void Choose(string folder)
     {
-        // Trimming the backslash makes "C:\Games\" and "C:\Games" give the same Home.
-        chosen = Path.GetFullPath(folder).TrimEnd('\\');
+        // Trimming the backslash makes "C:\Games\" and "C:\Games" give the same Home; a drive root
+        // keeps it, since a bare "C:" would make every combined path drive-relative.
+        var full = Path.GetFullPath(folder);
+        chosen = full == Path.GetPathRoot(full) ? full : full.TrimEnd('\\');
     }
 
     // Một thư mục chỉ được coi là đã cài là của ta khi có VelraTor.exe cùng dấu

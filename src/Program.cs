@@ -52,8 +52,8 @@ internal sealed class Options
         if (Yes) parts.Add("--yes");
         if (UpdateOnly) parts.Add("--update-only");
         if (noSelfUpdate || NoSelfUpdate) parts.Add("--no-self-update");
-        if (!string.IsNullOrEmpty(Source)) parts.Add("--source \"" + Source + "\"");
         // Dấu \ cuối trước dấu ngoặc kép sẽ làm Windows đọc dư dấu ngoặc → bỏ đi.
+        if (!string.IsNullOrEmpty(Source)) parts.Add("--source \"" + Source.TrimEnd('\\') + "\"");
         if (!string.IsNullOrEmpty(Reuse)) parts.Add("--reuse \"" + Reuse.TrimEnd('\\') + "\"");
         return string.Join(" ", parts.ToArray());
     }

@@ -84,10 +84,11 @@ sealed class SetupForm : Form {
         // Strips spaces and quotes around a pasted path; empty, relative and UNC paths starting
         // with two backslashes are rejected.
         string value = path.Text.Trim().Trim('"');
-        if (value.Length == 0 || !Path.IsPathRooted(value) || value.StartsWith(@"\\")) {
-            return null;
-        }
         try {
+            // IsPathRooted throws ArgumentException for a character that is invalid in paths.
+            if (value.Length == 0 || !Path.IsPathRooted(value) || value.StartsWith(@"\\")) {
+                return null;
+            }
             string full = Path.GetFullPath(value).TrimEnd('\\');
             // Drive roots are refused: D:\ normalises to D:, which equals its trimmed root and
             // gives null, while D:\Games\ becomes D:\Games.

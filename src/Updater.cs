@@ -119,8 +119,14 @@ sealed class Updater
             Paths.WriteLog("Không lấy được version.json: " + ex.Message);
         }
 
-        if (target != null && selfUpdate && target.LauncherSha256 != null && UpdateLauncher(target))
-            return Outcome.Restart;
+        // A launcher that can't be replaced now is logged and the current one goes on with the game.
+        try
+        {
+            if (target != null && selfUpdate && target.LauncherSha256 != null && UpdateLauncher(target))
+                return Outcome.Restart;
+        }
+        catch (IOException ex) { Paths.WriteLog("Chưa cập nhật được trình khởi động: " + ex.Message); }
+        catch (UnauthorizedAccessException ex) { Paths.WriteLog("Chưa cập nhật được trình khởi động: " + ex.Message); }
 
         if (target == null)
         {
@@ -281,7 +287,8 @@ sealed class Updater
                 if (segmented) DownloadSegmented(sha, size, destination, baseDone);
                 else DownloadOnce(sha, size, part, baseDone);
                 // Reached only after length and hash checks passed, so destination never holds
-                // unverified data.
+                // unverified data; a copy left there by an earlier run is replaced.
+                if (File.Exists(destination)) File.Delete(destination);
                 File.Move(part, destination);
                 return;
             }
@@ -295,14 +302,14 @@ sealed class Updater
     }
 
     /// <summary>
-    /// Resumes an existing .part with a Range from its length; a part longer than size is stale and
-    /// is dropped. If the server answers with a full response instead of 206, the part is rewritten
-    /// from scratch.
+    /// Resumes an existing .part with a Range from its length; a part as long as size or longer is
+    /// dropped, since no range is left to ask for. If the server answers with a full response
+    /// instead of 206, the part is rewritten from scratch.
     /// </summary>
     void DownloadOnce(string sha, long size, string part, long start)
     {
         long existing = File.Exists(part) ? new FileInfo(part).Length : 0;
-        if (existing > size) { File.Delete(part); existing = 0; }
+        if (existing >= size) { File.Delete(part); existing = 0; }
 
         var request = Request(Paths.UpdateUrl + "files/" + sha, 30000);
         if (existing > 0) request.AddRange(existing);

@@ -44,6 +44,14 @@ sealed class UpdateServer : IDisposable
         }
     }
 
+    /// <summary>
+    /// Stops serving data while the manifest still lists it.
+    /// </summary>
+    public void Withdraw(byte[] data)
+    {
+        lock (content) content.Remove("files/" + Fixture.Sha(data));
+    }
+
     public string[] RequestsFor(byte[] data)
     {
         lock (Requests) return Requests.Where(r => r.StartsWith("files/" + Fixture.Sha(data))).ToArray();
@@ -75,6 +83,7 @@ sealed class UpdateServer : IDisposable
             {
                 var bounds = range.Substring("bytes=".Length).Split('-');
                 from = long.Parse(bounds[0]);
+                if (from >= body.Length) { response.StatusCode = 416; response.Close(); return; }
                 if (bounds[1].Length > 0) to = Math.Min(to, long.Parse(bounds[1]));
                 response.StatusCode = 206;
                 response.AddHeader("Content-Range", "bytes " + from + "-" + to + "/" + body.Length);

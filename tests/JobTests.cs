@@ -16,6 +16,8 @@ public class JobTests : IDisposable
     readonly string home = Fixture.NewFolder();
     readonly byte[] launcher = File.ReadAllBytes(Fixture.Launcher);
     readonly Dictionary<string, byte[]> game = Fixture.Game();
+    // Mono runs a program with bytes appended, so this is a working launcher with another hash.
+    readonly byte[] newer = File.ReadAllBytes(Fixture.Launcher).Concat(Encoding.ASCII.GetBytes("1.0.43")).ToArray();
 
     public void Dispose()
     {
@@ -89,8 +91,6 @@ public class JobTests : IDisposable
     public void SelfUpdateReplacesTheLauncherAndRestarts()
     {
         var installed = Fixture.Install(home);
-        // Mono runs a program with bytes appended, so this is a working launcher with another hash.
-        var newer = launcher.Concat(Encoding.ASCII.GetBytes("1.0.43")).ToArray();
         server.Publish("1.0.43", game, newer);
 
         Assert.Equal(0, Fixture.Run(installed, home, server.Url, "--update-only"));
@@ -100,6 +100,32 @@ public class JobTests : IDisposable
         var log = Fixture.Log(home);
         Assert.Contains("Đã cập nhật trình khởi động lên bản 1.0.43", log);
         Assert.EndsWith("Sẵn sàng bản 1.0.43", log);
+    }
+
+    [Fact]
+    public void SelfUpdateReplacesWhatAnEarlierFailedUpdateLeft()
+    {
+        var installed = Fixture.Install(home);
+        server.Publish("1.0.43", game, newer);
+        File.WriteAllBytes(installed + ".new", newer);
+        File.WriteAllBytes(installed + ".new.part", newer);
+
+        Assert.Equal(0, Fixture.Run(installed, home, server.Url, "--update-only"));
+
+        Assert.Equal(newer, File.ReadAllBytes(installed));
+    }
+
+    [Fact]
+    public void FailedSelfUpdateStillBringsTheGame()
+    {
+        var installed = Fixture.Install(home);
+        server.Publish("1.0.43", game, newer);
+        server.Withdraw(newer);
+
+        Assert.Equal(0, Fixture.Run(installed, home, server.Url, "--update-only"));
+
+        Assert.Equal(launcher, File.ReadAllBytes(installed));
+        Fixture.AssertGame(home, game);
     }
 
     [Fact]
