@@ -16,8 +16,13 @@ public class JobTests : IDisposable
     readonly string home = Fixture.NewFolder();
     readonly byte[] launcher = File.ReadAllBytes(Fixture.Launcher);
     readonly Dictionary<string, byte[]> game = Fixture.Game();
-    // Mono runs a program with bytes appended, so this is a working launcher with another hash.
-    readonly byte[] newer = File.ReadAllBytes(Fixture.Launcher).Concat(Encoding.ASCII.GetBytes("1.0.43")).ToArray();
+    readonly byte[] newer;
+
+    public JobTests()
+    {
+        // Mono runs a program with bytes appended, so this is a working launcher with another hash.
+        newer = launcher.Concat(Encoding.ASCII.GetBytes("1.0.43")).ToArray();
+    }
 
     public void Dispose()
     {
