@@ -40,11 +40,11 @@ static class Shell {
         if (Paths.Isolated) {
             return null;
         }
-        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\VelraTor")) {
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Paths.UninstallKey)) {
             string folder = key == null ? null : key.GetValue("InstallLocation") as string;
             // The recorded folder counts only if the launcher executable still exists there; a
             // missing key, an empty or non-string value, or a deleted install all give null.
-            if (string.IsNullOrEmpty(folder) || !System.IO.File.Exists(System.IO.Path.Combine(folder, "VelraTor.exe"))) {
+            if (string.IsNullOrEmpty(folder) || !System.IO.File.Exists(System.IO.Path.Combine(folder, Paths.LauncherName))) {
                 return null;
             }
             return folder;
@@ -66,7 +66,7 @@ static class Shell {
         Shortcut(StartMenu);
         RemoveDonateShortcuts();
         // CreateSubKey opens an existing entry, so reinstalling overwrites its values in place.
-        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\VelraTor")) {
+        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Paths.UninstallKey)) {
             key.SetValue("DisplayName", "Boom Xính Online");
             key.SetValue("DisplayVersion", version);
             key.SetValue("Publisher", "Boom Xính");
@@ -86,7 +86,7 @@ static class Shell {
             return;
         }
         // Opened writable but not created, so without a prior Register this does nothing.
-        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\VelraTor", true)) {
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Paths.UninstallKey, true)) {
             if (key == null) {
                 return;
             }
@@ -107,7 +107,7 @@ static class Shell {
             }
         }
         // With false, a missing key is not an error.
-        Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\VelraTor", false);
+        Registry.CurrentUser.DeleteSubKeyTree(Paths.UninstallKey, false);
     }
 
     static void Shortcut(string path) {

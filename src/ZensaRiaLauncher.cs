@@ -78,7 +78,7 @@ static class ZensaRiaLauncher {
         Paths.Choose(folder);
         string running = Application.ExecutablePath;
         Directory.CreateDirectory(Paths.Home);
-        File.WriteAllText(Path.Combine(Paths.Home, "zensaria.home"), BuildInfo.Version);
+        File.WriteAllText(Path.Combine(Paths.Home, Paths.Marker), BuildInfo.Version);
         // The new launcher is written to a .new file first, so the existing launcher is deleted
         // only after a complete copy exists.
         string temporary = Paths.Launcher + ".new";
