@@ -24,7 +24,7 @@ sealed class SetupForm : Form {
     readonly CheckBox desktop = new CheckBox();
 
     public SetupForm(string initial) : base() {
-        Text = "Cài đặt Boom Xính Online 1.0.42";
+        Text = "Cài đặt Boom Xính Online " + BuildInfo.Version;
         Font = new Font("Segoe UI", 9.5f);
         ClientSize = new Size(540, 290);
         BackColor = Color.White;
@@ -38,7 +38,7 @@ sealed class SetupForm : Form {
         catch (ArgumentException) {
         }
 
-        Panel banner = Brand.Banner(540, 86, "Phiên bản 1.0.42\nTự cập nhật mỗi khi mở");
+        Panel banner = Brand.Banner(540, 86, "Phiên bản " + BuildInfo.Version + "\nTự cập nhật mỗi khi mở");
 
         Label label = new Label();
         label.Text = "Chọn thư mục cài trò chơi:";

@@ -211,7 +211,7 @@ sealed class Updater
         var request = (HttpWebRequest)WebRequest.Create(url);
         request.Timeout = timeout;
         request.ReadWriteTimeout = 30000;
-        request.UserAgent = "VelraTor/1.0.42";
+        request.UserAgent = "VelraTor/" + BuildInfo.Version;
         request.AutomaticDecompression = DecompressionMethods.None;
         return request;
     }
