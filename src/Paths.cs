@@ -142,8 +142,7 @@ internal static class Paths
     /// </summary>
     public static bool Same(string a, string b)
     {
-        var left = Path.GetFullPath(a).TrimEnd('\\');
-        return string.Equals(left, Path.GetFullPath(b).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+        return string.Equals(Path.GetFullPath(a).TrimEnd('\\'), Path.GetFullPath(b).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

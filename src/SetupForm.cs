@@ -23,7 +23,7 @@ sealed class SetupForm : Form {
     readonly Label space = new Label();
     readonly CheckBox desktop = new CheckBox();
 
-    public SetupForm(string initial) : base() {
+    public SetupForm(string initial) {
         Text = "Cài đặt Boom Xính Online " + BuildInfo.Version;
         Font = new Font("Segoe UI", 9.5f);
         ClientSize = new Size(540, 290);

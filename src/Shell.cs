@@ -22,10 +22,9 @@ static class Shell {
         if (Paths.Isolated) {
             return;
         }
-        string[] files = new string[] { DesktopDonate, StartMenuDonate };
         // Each file gets its own try, so a failure on the desktop link still lets the Start menu
         // one be removed; failures are only logged.
-        foreach (string file in files) {
+        foreach (string file in new string[] { DesktopDonate, StartMenuDonate }) {
             try {
                 if (System.IO.File.Exists(file)) {
                     System.IO.File.Delete(file);

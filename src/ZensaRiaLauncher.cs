@@ -23,10 +23,10 @@ static class ZensaRiaLauncher {
         Application.EnableVisualStyles();
         // The |= adds TLS 1.2 to the enabled protocols without removing any, since .NET 4.5 does
         // not enable TLS 1.2 by default.
-        System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
         // Raises the per-host limit above the framework's default of two concurrent connections
         // for client applications.
-        System.Net.ServicePointManager.DefaultConnectionLimit = 16;
+        ServicePointManager.DefaultConnectionLimit = 16;
         Options options = Options.Parse(args);
         string restart = null, restartArguments = null;
         bool created; string mutexName = @"Local\ZensaRiaOnlineLauncher";
@@ -230,7 +230,7 @@ static class ZensaRiaLauncher {
         return Process.Start(new ProcessStartInfo(executable, arguments){ WorkingDirectory = Path.GetDirectoryName(executable), UseShellExecute = false, CreateNoWindow = hidden });
     }
     static void CheckPorts() {
-        foreach (System.Net.IPEndPoint listener in IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners()) if (listener.Port == 8772 || listener.Port == 19761)
+        foreach (IPEndPoint listener in IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners()) if (listener.Port == 8772 || listener.Port == 19761)
             throw new InvalidOperationException("Hãy đóng game và cửa sổ kết nối Boom Xính cũ rồi mở lại.");
     }
     static void WaitForServer(Process tunnel) {
@@ -246,7 +246,7 @@ static class ZensaRiaLauncher {
                 // surface as WebException and lead to another try.
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) if (response.StatusCode == HttpStatusCode.OK && !tunnel.HasExited) return;
             } catch (WebException) { }
-            System.Threading.Thread.Sleep(350);
+            Thread.Sleep(350);
         }
         throw new InvalidOperationException("Không kết nối được máy chủ Boom Xính. Kiểm tra Internet rồi mở lại trò chơi.");
     }
